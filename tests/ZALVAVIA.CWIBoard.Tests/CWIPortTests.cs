@@ -120,6 +120,27 @@ namespace ZALVAVIA.CWIBoard.Tests
         }
 
         [Fact]
+        public void Motor_move_is_acknowledged_on_arrival()
+        {
+            using (var board = new StandInBoard())
+            {
+                var port = new CWIPort();
+                var lines = new ConcurrentQueue<string>();
+                port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+                Assert.True(port.Connect(board.DevicePath));
+                var sender = new CommandSender(port);
+
+                sender.Send("M r 1");
+                sender.Send("M a 135");
+                Thread.Sleep(50);
+                Assert.Empty(lines);
+
+                Assert.True(WaitFor(() => lines.Contains(CWIConstants.CWIAckResponse)));
+                port.Dispose();
+            }
+        }
+
+        [Fact]
         public void Error_answer_is_logged_and_not_raised_as_a_line()
         {
             using (var board = new StandInBoard())
