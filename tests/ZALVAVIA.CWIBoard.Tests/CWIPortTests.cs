@@ -62,6 +62,16 @@ namespace ZALVAVIA.CWIBoard.Tests
             return SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5));
         }
 
+        /// <summary>
+        /// A port whose raised lines are collected in lines.
+        /// </summary>
+        private static CWIPort Listening(ConcurrentQueue<string> lines)
+        {
+            var port = new CWIPort();
+            port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+            return port;
+        }
+
         private static void Feed(CWIPort port, string text)
         {
             port.LineSplitter.OnIncomingBinaryBlock(port, Encoding.ASCII.GetBytes(text));
@@ -96,9 +106,8 @@ namespace ZALVAVIA.CWIBoard.Tests
         {
             using (var board = new StandInBoard())
             {
-                var port = new CWIPort();
                 var lines = new ConcurrentQueue<string>();
-                port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+                CWIPort port = Listening(lines);
                 Assert.True(port.Connect(board.DevicePath));
                 var sender = new CommandSender(port);
 
@@ -124,9 +133,8 @@ namespace ZALVAVIA.CWIBoard.Tests
         {
             using (var board = new StandInBoard())
             {
-                var port = new CWIPort();
                 var lines = new ConcurrentQueue<string>();
-                port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+                CWIPort port = Listening(lines);
                 Assert.True(port.Connect(board.DevicePath));
                 var sender = new CommandSender(port);
 
@@ -145,9 +153,8 @@ namespace ZALVAVIA.CWIBoard.Tests
         {
             using (var board = new StandInBoard())
             {
-                var port = new CWIPort();
                 var lines = new ConcurrentQueue<string>();
-                port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+                CWIPort port = Listening(lines);
                 Assert.True(port.Connect(board.DevicePath));
 
                 new CommandSender(port).Send("X unknown");
@@ -170,9 +177,8 @@ namespace ZALVAVIA.CWIBoard.Tests
         [Fact]
         public void Line_splitter_joins_split_lines_and_splits_joined_ones()
         {
-            var port = new CWIPort();
             var lines = new ConcurrentQueue<string>();
-            port.LineReceived += (s, e) => lines.Enqueue(e.Line);
+            CWIPort port = Listening(lines);
 
             Feed(port, "F:20,9");
             Assert.Empty(lines);
