@@ -55,13 +55,9 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         }
 
         /// <summary>
-        /// The Patient, Session and Comparison tabs; set by UpdateTabStates.
+        /// The Patient, Session and Comparison tabs; refreshed by UpdateTabStates.
         /// </summary>
-        public bool PatientTabsEnabled
-        {
-            get => _patientTabsEnabled;
-            set { _patientTabsEnabled = value; OnPropertyChanged(nameof(PatientTabsEnabled)); }
-        }
+        public bool PatientTabsEnabled => PatientLoaded;
 
         public string StatusBarMessage
         {
@@ -103,7 +99,6 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         private string _patientPath;
         private bool _patientLoaded;
         private int _selectedTabIndex;
-        private bool _patientTabsEnabled;
         private string _statusBarMessage;
         private bool _boardConnected;
         private ResourceManager _res = Constants.GetResourceManager();
@@ -146,7 +141,6 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             _portTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _portTimer.Tick += (s, e) => { _ = _port.IsOpen; };
             _portTimer.Start();
-            UpdateTabStates();
         }
 
         private void MainVM_MessageBoxRequest(object sender, MvvmMessageBoxEventArgs e)
@@ -161,7 +155,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 
         public void UpdateTabStates()
         {
-            PatientTabsEnabled = PatientLoaded;
+            OnPropertyChanged(nameof(PatientTabsEnabled));
         }
 
         public void SetStatusBarMessage(string message)
