@@ -3,9 +3,9 @@
 
 Opens a pseudo-terminal pair, prints the device path of the program's end as its first line,
 then serves the board protocol of DESIGN.md on it until it is killed. The motor angle starts
-at 90 and moves toward its target at the set rate ("M r <s>": seconds per quarter turn),
-answering ACK on arrival; while streaming, an "F:" line goes out every 20 ms with the current
-angle and the sensor rest level.
+at 90 and moves toward its target at the set rate ("M r <s>": seconds per quarter turn;
+a rate of 0 reaches it at once), answering ACK on arrival; while streaming, an "F:" line goes
+out every 20 ms with the current angle and the sensor rest level.
 """
 import os
 import pty
@@ -34,7 +34,7 @@ class Board:
     def move(self):
         now = time.monotonic()
         if self.target is not None:
-            step = 90.0 / self.rate * (now - self.moved_at)
+            step = 90.0 / self.rate * (now - self.moved_at) if self.rate else float("inf")
             if abs(self.target - self.angle) <= step:
                 self.angle = self.target
                 self.target = None
