@@ -127,7 +127,6 @@ namespace ZALVAVIA.CWIBoard.Port
                 _wasOpenLastTime = false;
                 Thread.Sleep(500);
             }
-            _port.PortName          = port;
             _port.BaudRate          = 115200;
             _port.Parity            = Parity.None;
             _port.DataBits          = 8;
@@ -138,10 +137,12 @@ namespace ZALVAVIA.CWIBoard.Port
             _port.WriteTimeout      = 100;
             _port.DtrEnable         = true;
             _port.RtsEnable         = true;
+            _port.DataReceived      -= CWIDataReceived;
             _port.DataReceived      += CWIDataReceived;
 
             try
             {
+                _port.PortName      = port;
                 _port.Open();
                 _wasOpenLastTime = true;
                 // Listeners run before DiscardInBuffer, and bytes that were already buffered are
@@ -156,6 +157,12 @@ namespace ZALVAVIA.CWIBoard.Port
                 _port.Dispose();
                 Thread.Sleep(500);
                 Console.WriteLine(ex);
+                return false;
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is ArgumentException)
+            {
+                _logger.Error("Port " + port + " does not exist or is not valid. Error: " + ex.Message);
+                _port.Dispose();
                 return false;
             }
         }
@@ -262,7 +269,8 @@ namespace ZALVAVIA.CWIBoard.Port
                 SerialPort p = (SerialPort)sender;
                 byte[] inBuffer = new byte[p.BytesToRead];
 
-                p.Read(inBuffer, 0, p.BytesToRead);
+                // Only the bytes that were read are handed on.
+                Array.Resize(ref inBuffer, p.Read(inBuffer, 0, inBuffer.Length));
 
                 LineSplitter.OnIncomingBinaryBlock(this, inBuffer);
             }

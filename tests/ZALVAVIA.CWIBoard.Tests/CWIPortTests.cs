@@ -172,6 +172,9 @@ namespace ZALVAVIA.CWIBoard.Tests
 
             Assert.False(port.Connect("/dev/no-such-cwi-port"));
             Assert.False(port.IsOpen);
+            // A name that is no port name at all.
+            Assert.False(port.Connect(""));
+            Assert.False(port.IsOpen);
         }
 
         [Fact]
