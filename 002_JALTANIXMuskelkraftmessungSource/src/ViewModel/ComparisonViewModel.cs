@@ -813,8 +813,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 						}
 						else
 						{
-							minValue = (minValue != -1 && minValue < found.Value) ? minValue : found.Values.Min();
-							maxValue = (maxValue != -1 && maxValue > found.Value) ? maxValue : found.Values.Max();
+							minValue = (minValue != -1 && minValue < found.Values.Min()) ? minValue : found.Values.Min();
+							maxValue = (maxValue != -1 && maxValue > found.Values.Max()) ? maxValue : found.Values.Max();
 							avgValue += found.Value;
 							SetAxisYLimits(found.Values.Max());
 						}
@@ -881,6 +881,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				double minValue = -1;
 				double maxValue = -1;
 				double avgValue = 0;
+				int repCount = 0;
 				bool any = false;
 
 				foreach (Repetition repetition in report.Repetitions)
@@ -898,6 +899,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 
 					if (found == null) continue;
 					any = true;
+					repCount++;
 					if (report.Type == "Wrist")
 					{
 						minValue = (minValue != -1 && minValue < found.Value) ? minValue : found.Value;
@@ -907,13 +909,13 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 					}
 					else
 					{
-						minValue = (minValue != -1 && minValue < found.Value) ? minValue : found.Values.Min();
-						maxValue = (maxValue != -1 && maxValue > found.Value) ? maxValue : found.Values.Max();
+						minValue = (minValue != -1 && minValue < found.Values.Min()) ? minValue : found.Values.Min();
+						maxValue = (maxValue != -1 && maxValue > found.Values.Max()) ? maxValue : found.Values.Max();
 						avgValue += found.Value;
 						SetAxisYLimits(found.Values.Max());
 					}
 				}
-				avgValue /= report.Repetitions.Count;
+				avgValue /= repCount;
 
 				if (any)
 				{
@@ -965,6 +967,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			{
 
 				double avgValue = 0;
+				int repCount = 0;
 				var any = false;
 
 				foreach (Repetition repetition in report.Repetitions)
@@ -973,9 +976,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 					if (found == null) continue;
 
 					any = true;
+					repCount++;
 					avgValue += found.Value;
 				}
-				avgValue /= report.Repetitions.Count;
+				avgValue /= repCount;
 
 
 				if (any)

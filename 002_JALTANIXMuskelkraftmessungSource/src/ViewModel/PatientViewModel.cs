@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Resources;
 using System.Runtime.CompilerServices;
@@ -172,6 +173,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                 StartCalibratingAngle();
                 MessageBox_Show(ValidateAngle, _res.GetString("ConfirmAngleCalibrationFinished"), _res.GetString("AngleCalibration"), MessageBoxButton.OKCancel, MessageBoxImage.Asterisk);
             }
+            else
+            {
+                CalibratingAngle = null;
+            }
         }
 
         public void ValidateAngle(MessageBoxResult result)
@@ -209,12 +214,12 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             if (CalibratingAngle != null)
             {
                 // Only the comma split is used: the second comma-separated field is the angle. A
-                // line without a comma or with a non-numeric field there throws, and parsing
-                // follows the current culture.
+                // line without a comma or with a non-numeric field there throws. The board writes
+                // the angle with a dot, whatever the machine's culture.
                 string[] angleSplit = line.Split(':');
                 angleSplit = line.Split(',');
                 // Update displayed angle
-                CalibratedAngle = Double.Parse(angleSplit[1]);
+                CalibratedAngle = Double.Parse(angleSplit[1], CultureInfo.InvariantCulture);
             }
             else
             {

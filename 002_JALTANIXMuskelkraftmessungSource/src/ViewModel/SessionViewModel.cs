@@ -12,6 +12,7 @@ using Prism.Commands;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Media;
 using System.Resources;
@@ -935,8 +936,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 
             //The movement ends when enough time has gone without force progression or when the expected angle is reached
             var timeCondition = double.Parse(array[0]) - _lastValueAboveThresholdTimestamp > 10000;
-            var goingUpCondition = double.Parse(array[1]) <= CurrentPatient.FlexionAngle + 1 && _angleOrientation == -1;
-            var goingDownCondition = double.Parse(array[1]) >= CurrentPatient.ExtensionAngle - 1 && _angleOrientation == 1;
+            var goingUpCondition = double.Parse(array[1], CultureInfo.InvariantCulture) <= CurrentPatient.FlexionAngle + 1 && _angleOrientation == -1;
+            var goingDownCondition = double.Parse(array[1], CultureInfo.InvariantCulture) >= CurrentPatient.ExtensionAngle - 1 && _angleOrientation == 1;
             if (timeCondition || goingUpCondition || goingDownCondition)
             {
                 Console.WriteLine("Ending movement");
@@ -1264,7 +1265,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                         else
                         {
                             //Displays the angle of the machine's body rotation which triggers a flexion/extension  sensor data
-                            _lastAngle = double.Parse(data[1]);
+                            _lastAngle = double.Parse(data[1], CultureInfo.InvariantCulture);
                         }
                         Measure measure = new Measure()
                         {
@@ -1347,7 +1348,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         public void InitialiseReport()
         {
             // A Repetition of -1 marks that no count has been chosen yet; see GetSessionDuration.
-            CurrentReport = new Report() { FixedAngle = 90, Mode = "", Type = "", Repetition = -1 };
+            CurrentReport = new Report() { FixedAngle = 90, Repetition = -1 };
             LoadCharts();
         }
 
@@ -1458,13 +1459,13 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                     {
                         ExtensionChartSeries[chartSeries].Values.Add(new TimeValueMeasure { Time = measure.Time, Value = measure.Values[finger] });
                         SetAxisLimits(measure.Time);
-                        SetAxisYLimits(measure.Value);
+                        SetAxisYLimits(measure.Values[finger]);
                     }
                     foreach (Measure measure in rep.FlexionMeasures)
                     {
                         FlexionChartSeries[chartSeries].Values.Add(new TimeValueMeasure { Time = measure.Time, Value = measure.Values[finger] });
                         SetAxisLimits(measure.Time);
-                        SetAxisYLimits(measure.Value);
+                        SetAxisYLimits(measure.Values[finger]);
                     }
                     chartSeries++;
                     repetition++;
@@ -1692,6 +1693,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                 double minValue = -1;
                 double maxValue = -1;
                 double averageValue = 0;
+                int averageItems = 0;
                 // Set current report's speed at this angle
                 foreach (Model.Repetition repetition in CurrentReport.Repetitions)
                 {
@@ -1700,6 +1702,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                     Measure measure = orientation == "E" ? repetition.ExtensionMeasures.FirstOrDefault(x => (int)x.Angle == angle) : repetition.FlexionMeasures.FirstOrDefault(x => (int)x.Angle == angle);
                     if (measure == null) continue;
                     isNew = true;
+                    averageItems++;
                     if (CurrentReport.Type == "Wrist")
                     {
                         minValue = minValue != -1 && minValue < measure.Value ? minValue : measure.Value;
@@ -1709,13 +1712,13 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                     }
                     else
                     {
-                        minValue = minValue != -1 && minValue < measure.Value ? minValue : measure.Values.Min();
-                        maxValue = maxValue != -1 && maxValue > measure.Value ? maxValue : measure.Values.Max();
+                        minValue = minValue != -1 && minValue < measure.Values.Min() ? minValue : measure.Values.Min();
+                        maxValue = maxValue != -1 && maxValue > measure.Values.Max() ? maxValue : measure.Values.Max();
                         averageValue += measure.Value;
                         SetAxisYLimits(measure.Values.Max());
                     }
                 }
-                averageValue /= CurrentReport.Repetitions.Count;
+                averageValue /= averageItems;
 
                 if (isNew)
                 {
@@ -1751,6 +1754,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             for (int angle = (int)startAngle; angle <= endAngle; angle++)
             {
                 double averageValue = 0;
+                int averageItems = 0;
                 bool isNew = false;
                 foreach (Model.Repetition rep in CurrentReport.Repetitions)
                 {
@@ -1758,9 +1762,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                     if (measure == null)
                         continue;
                     isNew = true;
+                    averageItems++;
                     averageValue += measure.Value;
                 }
-                averageValue /= CurrentReport.Repetitions.Count;
+                averageValue /= averageItems;
                 if (isNew)
                 {
                     avgCompareSerie.Values.Add(new AngleValueMeasure { Angle = angle, Value = averageValue });
@@ -1856,8 +1861,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                         }
                         else
                         {
-                            minValue = minValue != -1 && minValue < measure.Value ? minValue : measure.Values.Min();
-                            maxValue = maxValue != -1 && maxValue > measure.Value ? maxValue : measure.Values.Max();
+                            minValue = minValue != -1 && minValue < measure.Values.Min() ? minValue : measure.Values.Min();
+                            maxValue = maxValue != -1 && maxValue > measure.Values.Max() ? maxValue : measure.Values.Max();
                             averageValue += measure.Value;
                             SetAxisYLimits(measure.Values.Max());
                         }
