@@ -34,10 +34,12 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Services
                     return new Patient();
 
                 XmlSerializer infoSerialize = new XmlSerializer(typeof(Patient));
-                FileStream fileStream = new FileStream(path, FileMode.Open);
-                Patient patient = (Patient)infoSerialize.Deserialize(fileStream);
-                fileStream.Close();
-                return patient;
+                using (FileStream fileStream = new FileStream(path, FileMode.Open))
+                {
+                    Patient patient = (Patient)infoSerialize.Deserialize(fileStream);
+                    fileStream.Close();
+                    return patient;
+                }
             }
             catch(InvalidOperationException ex)
             {

@@ -768,11 +768,11 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                 CurrentInstructions = _res.GetString("SessionInstructions_FollowInstructions");
                 // Fixed-angle mode has a single open-ended repetition. Force capture starts after
                 // one pause and ends with STOP or with the 60 s limit in ProcessForceValue.
-                Task.Delay(PauseTime).ContinueWith(_ =>
+                Task.Delay(PauseTime, cancellationToken).ContinueWith(_ =>
                 {
                     StartTime = DateTime.Now;
                     _commandSender.Send("F start static");
-                });
+                }, cancellationToken);
                     
             }
             else if (CurrentReport.Mode == "Dynamic")
@@ -1049,6 +1049,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             _isRecording = false;
             if (DisplayFixedAngle)
             {
+                // A STOP during the first pause keeps force capture from starting after it.
+                cancellationTokenSource.Cancel();
                 State = SessionState.Waiting;
                 CurrentInstructions = _res.GetString("SessionInstructions_Waiting");
                 EndRepetitionFunc();
