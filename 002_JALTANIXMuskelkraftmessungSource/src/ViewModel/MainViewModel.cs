@@ -127,15 +127,9 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             _port.LineReceived += Port_LineReceived;
             _port.Connected += (s, e) => BoardConnected = true;
             _port.Disconnected += (s, e) => BoardConnected = false;
-            try
-            {
-                _port.Connect(ConfigurationManager.AppSettings["CWIPortName"]);
-            }
-            catch (Exception ex)
-            {
-                // The program runs on without the board, shown as disconnected.
-                Console.WriteLine(ex);
-            }
+            // Without the board Connect returns false, and the program runs on with the board shown
+            // as disconnected.
+            _port.Connect(ConfigurationManager.AppSettings["CWIPortName"]);
 
             // Reading IsOpen is how CWIPort raises Connected and Disconnected.
             _portTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
