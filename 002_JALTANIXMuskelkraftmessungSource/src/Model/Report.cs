@@ -228,7 +228,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             {
                 Measure ret = new Measure { Angle = 0, Direction = 0, Time = 0, Value = 0 };
                 if (AllMeasures.Count() > 0)
-                    ret = AllMeasures.Aggregate((curMin, x) => (curMin.Value > x.Value ? curMin : x));
+                    ret = AllMeasures.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x));
                 return ret;
             }
         }
@@ -238,7 +238,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             {
                 Measure ret = new Measure { Angle = 0, Direction = 0, Time = 0, Value = 0 };
                 if (AllMeasures.Count() > 0)
-                    ret = AllMeasures.Aggregate((curMin, x) => (curMin.Angle > x.Angle ? curMin : x));
+                    ret = AllMeasures.Aggregate((curMax, x) => (curMax.Angle > x.Angle ? curMax : x));
                 return ret;
             }
         }
@@ -248,7 +248,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             {
                 Measure ret = new Measure { Angle = 0, Direction = 0, Time = 0, Value = 0 };
                 if (AllMeasures.Count() > 0)
-                    ret = AllMeasures.Aggregate((curMin, x) => (curMin.Time > x.Time ? curMin : x));
+                    ret = AllMeasures.Aggregate((curMax, x) => (curMax.Time > x.Time ? curMax : x));
                 return ret;
             }
         }
@@ -324,7 +324,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             Measure maxMeasure = new Measure { Angle = 0, Direction = 0, Time = 0, Value = 0 };
             var all = GetAllMeasures(direction);
             if (all.Count() > 0)
-                maxMeasure = all.Aggregate((curMin, x) => (curMin.Value > x.Value ? curMin : x));
+                maxMeasure = all.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x));
             return maxMeasure;
         }
 
@@ -354,7 +354,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
                         all = all.Concat(r.ExtensionMeasures);
                         break;
                 }
-                max += all.Aggregate((curMin, x) => (curMin.Value > x.Value ? curMin : x)).Value;
+                max += all.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x)).Value;
             }
             // Mean of the per-repetition peaks. Example: peaks 10000 and 8000 give 9000 * 0.0098 *
             // 0.085 = 7.497, rounded to 7.5. No repetitions gives 0/0 = NaN.

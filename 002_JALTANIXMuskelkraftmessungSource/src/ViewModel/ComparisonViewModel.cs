@@ -19,10 +19,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 
 		public Patient CurrentPatient
 		{
-			get => _curentPatient;
+			get => _currentPatient;
 			set
 			{
-				_curentPatient = value;
+				_currentPatient = value;
 				OnPropertyChanged(nameof(CurrentPatient));
 			}
 		}
@@ -181,7 +181,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 		#endregion Properties
 
 		#region Private fields
-		private Patient _curentPatient;
+		private Patient _currentPatient;
 		private MainViewModel _mainViewModel;
 
 		private ObservableCollection<Report> _leftSideReports;
@@ -594,7 +594,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 
 					if (measures.Count() > 1)
 					{
-						temp = measures.Aggregate((curMin, x) => (curMin.Value > x.Value ? curMin : x));
+						temp = measures.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x));
 					}
 					else if (measures.Count() == 1)
 					{

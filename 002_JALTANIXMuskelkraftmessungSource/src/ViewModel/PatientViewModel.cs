@@ -20,8 +20,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         /*** Declariations and properties ***/
 
         // External properties
-        private Patient _curentPatient;
-        public Patient CurrentPatient { get => _curentPatient; set { _curentPatient = value; OnPropertyChanged(); } }
+        private Patient _currentPatient;
+        public Patient CurrentPatient { get => _currentPatient; set { _currentPatient = value; OnPropertyChanged(); } }
         private MainViewModel _mainViewModel;
         public MainViewModel MainViewModel { get => _mainViewModel; set { if (value != _mainViewModel) { _mainViewModel = value; OnPropertyChanged(); } } }
 

@@ -36,8 +36,8 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         List<KeyValuePair<string, string>> _sides;
 
         int _currentRepetition;
-        Patient _curentPatient;
-        Report _curentReport;
+        Patient _currentPatient;
+        Report _currentReport;
 
         double _baseline;
         bool _baselineSet;
@@ -122,19 +122,19 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         }
         public Patient CurrentPatient
         {
-            get => _curentPatient;
+            get => _currentPatient;
             set
             {
-                _curentPatient = value;
+                _currentPatient = value;
                 OnPropertyChanged(nameof(CurrentPatient));
             }
         }
         public Report CurrentReport
         {
-            get => _curentReport;
+            get => _currentReport;
             set
             {
-                _curentReport = value;
+                _currentReport = value;
                 OnPropertyChanged(nameof(CurrentReport));
                 UpdateButtonsStates();
             }
