@@ -70,7 +70,6 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 		{
 			get
 			{
-				var index1 = CurrentPatient.Reports.IndexOf(SelectedLeftReport);
 				return new ObservableCollection<Report>(CurrentPatient.Reports.Where(r => r != SelectedLeftReport));
 			}
 		}
@@ -386,7 +385,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			{
 				string title = report.Type == "Wrist" ? "" : " - " + fingerNames[i];
 
-				var flexSerie = new LineSeries
+				var extSerie = new LineSeries
 				{
 					Title = _res.GetString("Extension") + title,
 					PointGeometry = null,
@@ -397,7 +396,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 					Values = new ChartValues<Measure>()
 				};
 
-				var extSerie = new LineSeries
+				var flexSerie = new LineSeries
 				{
 					Title = _res.GetString("Flexion") + title,
 					PointGeometry = null,
@@ -427,7 +426,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 						// reads.
 						chartMeasure = measure;
 					}
-					flexSerie.Values.Add(chartMeasure);
+					extSerie.Values.Add(chartMeasure);
 					SetAxisYLimits(chartMeasure.Value);
 				}
 				foreach (Measure measure in report.Repetitions[0].FlexionMeasures)
@@ -446,12 +445,12 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 					{
 						chartMeasure = measure;
 					}
-					extSerie.Values.Add(chartMeasure);
+					flexSerie.Values.Add(chartMeasure);
 					SetAxisYLimits(chartMeasure.Value);
 				}
 
-				serie.Add(flexSerie);
 				serie.Add(extSerie);
+				serie.Add(flexSerie);
 
 			}
 
@@ -477,7 +476,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				Values = new ChartValues<OhlcPoint>()
 			};
 						
-			var serieAverage = new LineSeries
+			var serieMedian = new LineSeries
 			{
 				Title = _res.GetString("Median"),
 				StrokeThickness = 0,
@@ -491,16 +490,15 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			for (int i = 0; i < 4; i++)
 			{
 
-				var moyennef = report.GetFingerMedian(report.GetAllFingerValues(i, orientation));
-				var moyenneE = report.GetFingerMedian(report.GetAllFingerValues(i, "E"));
-				serieAverage.Values.Add(moyennef * 0.0098);
+				var median = report.GetFingerMedian(report.GetAllFingerValues(i, orientation));
+				serieMedian.Values.Add(median * 0.0098);
 
 				serieBox.Values.Add(new OhlcPoint(
 
-					report.GetQ1Finger(i, orientation, moyennef) * 0.0098,
+					report.GetQ1Finger(i, orientation, median) * 0.0098,
 					report.GetMaxFinger(i, orientation) * 0.0098,
 					report.GetMinFinger(i, orientation) * 0.0098,
-					report.GetQ3Finger(i, orientation, moyennef) * 0.0098
+					report.GetQ3Finger(i, orientation, median) * 0.0098
 
 				));
 
@@ -510,7 +508,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			}
 			
 			serie.Add(serieBox);
-			serie.Add(serieAverage);
+			serie.Add(serieMedian);
 			
 		}
 
@@ -560,14 +558,14 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			double max = report.MaxAngle.Angle;
 
 
-			string orientationInfo = showDate ? " - " + report.Date.ToString("dd.MM.yyyy HH:mm") : "";
+			string dateInfo = showDate ? " - " + report.Date.ToString("dd.MM.yyyy HH:mm") : "";
 
 
 
 			var maxSerie = new LineSeries
 			{
 				Values = new ChartValues<AngleValueMeasure>(),
-				Title = _res.GetString("Max") + " - " + orientation + orientationInfo,
+				Title = _res.GetString("Max") + " - " + orientation + dateInfo,
 				PointGeometry = null,
 				LineSmoothness = 0,
 				StrokeThickness = 2,
@@ -590,21 +588,21 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 						repetition.ExtensionMeasures.Where((x) => (int)x.Angle == i) :
 						repetition.FlexionMeasures.Where((x) => (int)x.Angle == i);
 
-					Measure temp = null;
+					Measure maxMeasure = null;
 
 					if (measures.Count() > 1)
 					{
-						temp = measures.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x));
+						maxMeasure = measures.Aggregate((curMax, x) => (curMax.Value > x.Value ? curMax : x));
 					}
 					else if (measures.Count() == 1)
 					{
-						temp = measures.First();
+						maxMeasure = measures.First();
 					}
 
-					if (temp == null) continue;
+					if (maxMeasure == null) continue;
 					any = true;
-					value = (value != -1 && value > temp.Value) ? value : temp.Value;
-					SetAxisYLimits(temp.Value);
+					value = (value != -1 && value > maxMeasure.Value) ? value : maxMeasure.Value;
+					SetAxisYLimits(maxMeasure.Value);
 				}
 				if (any)
 				{
@@ -631,14 +629,14 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			
 			string[] fingerNames = MainViewModel.SessionViewModel.GetFingerNames(report.Side);
 
-			string orientationInfo = showDate ? " - " + report.Date.ToString("dd.MM.yyyy HH:mm") : "";
+			string dateInfo = showDate ? " - " + report.Date.ToString("dd.MM.yyyy HH:mm") : "";
 
 			for (int j = 0; j <= 3; j++)
 			{
 				var maxSerie = new LineSeries
 				{
 					Values = new ChartValues<AngleValueMeasure>(),
-					Title = _res.GetString("Max") + " - " + fingerNames[j] + " - "  + orientation + orientationInfo,
+					Title = _res.GetString("Max") + " - " + fingerNames[j] + " - "  + orientation + dateInfo,
 					PointGeometry = null,
 					LineSmoothness = 0,
 					StrokeThickness = 2,
@@ -780,7 +778,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				PointGeometry = null
 			};
 
-			var enumerable = CurrentPatient.Reports.Where(el => el.Type == report.Type && el.Side == report.Side && el.Mode == report.Mode);
+			var reports = CurrentPatient.Reports.Where(el => el.Type == report.Type && el.Side == report.Side && el.Mode == report.Mode);
 
 			for (int i = (int)min; i <= max; i += 50)
 			{
@@ -790,9 +788,9 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				double avgValue = 0;
 				int repCount = 0;
 
-				foreach (var report1 in enumerable)
+				foreach (var patientReport in reports)
 				{
-					foreach (var repetition in report1.Repetitions)
+					foreach (var repetition in patientReport.Repetitions)
 					{
 						// The window is ±25 inclusive. Bucket 100 takes the first measure from 75
 						// to 125, so a measure at exactly 75 can also serve bucket 50.
@@ -948,7 +946,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 		/// Averages the selected report alone by whole angle, drawn dashed to overlay the patient
 		/// history.
 		/// </summary>
-		private LineSeries LoadSessionMoyForComparison(Report report, string orientation)
+		private LineSeries LoadSessionAverageForComparison(Report report, string orientation)
 		{
 			double min = report.MinAngle.Angle;
 			double max = report.MaxAngle.Angle;
@@ -1032,10 +1030,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				PointGeometry = null
 			};
 
-			var moyComparisonSerie = LoadSessionMoyForComparison(report, orientation);
+			var avgComparisonSerie = LoadSessionAverageForComparison(report, orientation);
 
 
-			var enumerable = CurrentPatient.Reports.Where(el => el.Type == report.Type && el.Side == report.Side && el.Mode == report.Mode);
+			var reports = CurrentPatient.Reports.Where(el => el.Type == report.Type && el.Side == report.Side && el.Mode == report.Mode);
 
 			for (int i = (int)min; i <= max; i++)
 			{
@@ -1045,9 +1043,9 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 				int repCount = 0;
 				bool hasAny = false;
 
-				foreach (var report1 in enumerable)
+				foreach (var patientReport in reports)
 				{
-					foreach (var repetition in report1.Repetitions)
+					foreach (var repetition in patientReport.Repetitions)
 					{
 						var found =
 							orientation == "E"
@@ -1091,7 +1089,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
 			serie.Add(avgSerie);
 			serie.Add(minSerie);
 			// Added after the band series, so the selected report's average is drawn over them.
-			serie.Add(moyComparisonSerie);
+			serie.Add(avgComparisonSerie);
 
 
 			AddZeroSerie(report, serie);

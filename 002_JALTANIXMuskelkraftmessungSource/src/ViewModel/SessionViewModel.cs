@@ -1739,7 +1739,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
         /// The current report's average per whole degree, returned as a dashed series that
         /// LoadPatientHistoricGraph draws over the patient history.
         /// </summary>
-        LineSeries LoadSessionMoyForComparison(string orientation)
+        LineSeries LoadSessionAverageForComparison(string orientation)
         {
             double startAngle = CurrentReport.MinAngle.Angle;
             double endAngle = CurrentReport.MaxAngle.Angle;
@@ -1833,7 +1833,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                 PointGeometry = null
             };
 
-            LineSeries avgCompareSerie = LoadSessionMoyForComparison(orientation);
+            LineSeries avgCompareSerie = LoadSessionAverageForComparison(orientation);
 
             // Only reports with the same type, side, mode and duration are compared.
             IEnumerable<Report> reports = CurrentPatient.Reports.Where(el => el.Type == CurrentReport.Type && el.Side == CurrentReport.Side && el.Mode == CurrentReport.Mode && el.Duration == CurrentReport.Duration);
