@@ -263,10 +263,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             Date = DateTime.Now;
         }
 
-        public Report(ObservableCollection<Measure> _flexionMeasures, ObservableCollection<Measure> _extensionMeasures)
+        public Report(ObservableCollection<Measure> flexionMeasures, ObservableCollection<Measure> extensionMeasures)
         {
-            FlexionMeasures = _flexionMeasures;
-            ExtensionMeasures = _extensionMeasures;
+            FlexionMeasures = flexionMeasures;
+            ExtensionMeasures = extensionMeasures;
             Repetitions = new Collection<Repetition>();
             Saved = false;
             Date = DateTime.Now;
@@ -276,7 +276,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             // Starts from an empty sequence so Concat can be chained. A direction other than 0, -1
             // or 1 gives an empty result. For 0, extension comes before flexion in each
             // repetition.
-            IEnumerable<Measure> ret = new Collection<Measure>().Concat(new Collection<Measure>());
+            IEnumerable<Measure> ret = Enumerable.Empty<Measure>();
             foreach (Repetition r in Repetitions)
             {
                 switch (direction)
@@ -341,7 +341,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             foreach (Repetition r in Repetitions)
             {
                 // Takes one peak per repetition. An empty repetition makes Aggregate throw.
-                var all = new Collection<Measure>().Concat(new Collection<Measure>());
+                var all = Enumerable.Empty<Measure>();
                 switch (direction)
                 {
                     case 0:
@@ -358,8 +358,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             }
             // Mean of the per-repetition peaks. Example: peaks 10000 and 8000 give 9000 * 0.0098 *
             // 0.085 = 7.497, rounded to 7.5. No repetitions gives 0/0 = NaN.
-            var maxAverage = Math.Round((max / Repetitions.Count) * 0.0098 * distance, 2);
-            return maxAverage;
+            return Math.Round((max / Repetitions.Count) * 0.0098 * distance, 2);
         }
 
         public double GetAveragePower(double distance, int direction)
@@ -382,17 +381,13 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
 
         public double GetMinFinger(int fingerIndex, string direction)
         {
-            var list = GetAllFingerValues(fingerIndex, direction);
             // Min and Max throw InvalidOperationException when no values exist.
-            double ret = list.Min();
-            return ret;
+            return GetAllFingerValues(fingerIndex, direction).Min();
         }
 
         public double GetMaxFinger(int fingerIndex, string direction)
         {
-            var list = GetAllFingerValues(fingerIndex, direction);
-            double ret = list.Max();
-            return ret;
+            return GetAllFingerValues(fingerIndex, direction).Max();
         }
 
         public List<double> GetAllFingerValues(int fingerIndex, string direction)
@@ -424,16 +419,12 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             if (count % 2 == 0)
             { //even number of values
                 int num1 = (list.Count / 2);
-                double d1 = Convert.ToDouble(list[num1 - 1].ToString());
-                double d2 = Convert.ToDouble(list[num1 - 1 + 1].ToString());
-                double d3 = d1 + d2;
-                medianValue = d3 / 2;
+                medianValue = (list[num1 - 1] + list[num1]) / 2;
             }
             else
             { //odd number of values
                 int num = (list.Count / 2);
-                double d1 = Convert.ToDouble(list[num].ToString());
-                medianValue = d1;
+                medianValue = list[num];
             }
             return medianValue;
         }
@@ -443,18 +434,12 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Model
             // Only values strictly below the median are used, so values equal to it drop out.
             // Example: 1..5 with median 3 leaves {1, 2}, so Q1 = 1.5. If all values are equal, the
             // result is 0.
-            var list = GetAllFingerValues(fingerIndex, direction).Where(x => x < median).ToList();
-            double q1 = GetFingerMedian(list);
-
-            return q1;
+            return GetFingerMedian(GetAllFingerValues(fingerIndex, direction).Where(x => x < median).ToList());
         }
         public double GetQ3Finger(int fingerIndex, string direction, double median)
         {
             // Strictly above the median. Example: 1..5 leaves {4, 5}, so Q3 = 4.5.
-            var list = GetAllFingerValues(fingerIndex, direction).Where(x => x > median).ToList();
-            double q3 = GetFingerMedian(list);
-
-            return q3;
+            return GetFingerMedian(GetAllFingerValues(fingerIndex, direction).Where(x => x > median).ToList());
         }
         #endregion
     }
