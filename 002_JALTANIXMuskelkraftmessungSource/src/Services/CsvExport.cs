@@ -98,11 +98,11 @@ namespace JALTANIX.Muskelkraftmessung.Sources.Services
            // writes nothing.
            if(lines.Count > 0)
            {
-                SaveFileDialog mkmDialog = new SaveFileDialog { Filter = "MKM export (*.csv)|*.csv" };
-                var dialogResult = mkmDialog.ShowDialog();
+                SaveFileDialog csvDialog = new SaveFileDialog { Filter = "MKM export (*.csv)|*.csv" };
+                var dialogResult = csvDialog.ShowDialog();
                 if (dialogResult == true )
                 {
-                    string path = mkmDialog.FileName;
+                    string path = csvDialog.FileName;
                     // Overwrites an existing file. InvariantCulture gives '.' decimals and ','
                     // separators regardless of the machine's locale.
                     using (var writer = new StreamWriter(path))

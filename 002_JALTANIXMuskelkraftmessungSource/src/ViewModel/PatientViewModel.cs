@@ -213,11 +213,10 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
             // the motor and the measurement again.
             if (CalibratingAngle != null)
             {
-                // Only the comma split is used: the second comma-separated field is the angle. A
-                // line without a comma or with a non-numeric field there throws. The board writes
-                // the angle with a dot, whatever the machine's culture.
-                string[] angleSplit = line.Split(':');
-                angleSplit = line.Split(',');
+                // The second comma-separated field is the angle. A line without a comma or with a
+                // non-numeric field there throws. The board writes the angle with a dot, whatever
+                // the machine's culture.
+                string[] angleSplit = line.Split(',');
                 // Update displayed angle
                 CalibratedAngle = Double.Parse(angleSplit[1], CultureInfo.InvariantCulture);
             }

@@ -811,7 +811,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                         StartTime = DateTime.Now;
                         // The speed is sent before the target angle, so the movement uses this
                         // report's duration.
-                        _commandSender.Send("M r " + (Math.Round((double)CurrentReport.Duration, 1)));
+                        _commandSender.Send("M r " + CurrentReport.Duration);
                         //On chope le seuil du capteur de poignet pour déclancher la rotation, mais pour tous les autres quand même
                         if (CurrentReport.Type == "Wrist")
                             _commandSender.Send("F start dynamic " + DynamicModeThreshold + ",0,0," + DynamicModeThreshold);
@@ -862,7 +862,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                         // From here on, samples are filed as extension. NewRepetitionFunc sets -1
                         // again for the next flexion.
                         _angleOrientation = 1;
-                        _commandSender.Send("M r " + (Math.Round((double)CurrentReport.Duration, 1)));
+                        _commandSender.Send("M r " + CurrentReport.Duration);
                         if (CurrentReport.Type == "Wrist")
                             _commandSender.Send("F start dynamic " + DynamicModeThreshold + ",0,0," + DynamicModeThreshold);
                         else
@@ -968,7 +968,7 @@ namespace JALTANIX.Muskelkraftmessung.Sources.ViewModel
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         StartTime = DateTime.Now;
-                        _commandSender.Send("M r " + (Math.Round((double)CurrentReport.Duration, 1)));
+                        _commandSender.Send("M r " + CurrentReport.Duration);
                         // Cleared before each force start, so ProcessForceValue drops the first
                         // zero-valued line that follows.
                         _canStartProcessValues = false;
